@@ -654,6 +654,7 @@ namespace NavaC
             speedDataBuffer = 0;
             SpeedTimer = new System.Windows.Forms.Timer();
             SpeedTimer.Interval = 500;
+            SpeedTimer.Tick += new EventHandler(SpeedTick);
             UseProxy = false;
         }
         public MediaBuffer(string Link, int DownloadedSize = 0)
@@ -821,9 +822,9 @@ namespace NavaC
         }
         public int ResumeDownload()
         {
-            // Acts only when the thread is exactly Suspended; download_thread must exist, so
-            // StartDownload must have been called first.
-            if (download_thread.ThreadState == ThreadState.Suspended)
+            // Acts only when the thread is suspended or about to be; download_thread must exist,
+            // so StartDownload must have been called first.
+            if ((download_thread.ThreadState & (ThreadState.Suspended | ThreadState.SuspendRequested)) != 0)
             {
                 download_thread.Resume();
             }
@@ -831,9 +832,9 @@ namespace NavaC
         }
         public int PauseDownload()
         {
-            // Acts only when the state is exactly Running; while the thread sleeps between chunks
-            // or retries its state is WaitSleepJoin and the call does nothing.
-            if (download_thread.ThreadState == ThreadState.Running)
+            // Acts when the thread is running, whether it is reading or sleeping between chunks or
+            // retries (WaitSleepJoin).
+            if ((download_thread.ThreadState & ~ThreadState.WaitSleepJoin) == ThreadState.Running)
             {
                 download_thread.Suspend();
             }
