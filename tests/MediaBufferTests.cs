@@ -85,7 +85,7 @@ namespace NavaTests
         public void SpeedIsShownWhileMessagesArePumped()
         {
             MediaBuffer mb = new MediaBuffer();
-            mb.LinkD = Stub.Server + "media/item1.bin";
+            mb.LinkD = Stub.Server + "media/item2.bin";
             mb.StartDownload();
             Stub.Pump(mb, () => mb.speedP != null || !mb.download_thread.IsAlive);
             Assert.Matches(new Regex(@"^\d+(\.\d)? (byte|KB|MB)/s$"), mb.speedP);
