@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using NavaC;
 using NavaUi;
 using Xunit;
@@ -76,9 +77,11 @@ namespace NavaTests
             byte[] served = Stub.Served("media/item1.bin");
             Assert.Equal(served.Skip(1000).Take(1000), Stub.Held(mb));
 
-            byte[] copy = new byte[150];
+            byte[] copy = new byte[1010];
             mb.ReadDownloadedBuffer(copy, 100, 50);
-            Assert.Equal(served.Skip(1100).Take(50), copy.Skip(100));
+            Assert.Equal(served.Skip(1100).Take(50), copy.Skip(100).Take(50));
+            Assert.True(Task.Run(() => mb.ReadDownloadedBuffer(copy, 990, 20)).Wait(5000));
+            Assert.Equal(served.Skip(1990).Take(10), copy.Skip(990).Take(10));
         }
 
         [Fact]

@@ -690,8 +690,8 @@ namespace NavaC
             UseProxy = false;
         }
         /// <summary>
-        /// Copies count bytes starting at position offset of the downloaded data, holding the same
-        /// lock the download thread takes while writing.
+        /// Copies count bytes starting at position offset of the downloaded data, or those of them
+        /// downloaded so far, holding the same lock the download thread takes while writing.
         /// </summary>
         public void ReadDownloadedBuffer(byte[] buffer,int offset,int count)
         {
@@ -707,7 +707,7 @@ namespace NavaC
                 {
                     while (BufferN.Position < count + offset)
                     {
-                        BufferN.Read(buffer, offset, count);
+                        if (BufferN.Read(buffer, offset, count) == 0) break;
                     }
                 }
                 catch { }
@@ -884,6 +884,8 @@ namespace NavaC
         }
         void downlaodItemS()
         {
+            try
+            {
                     Stream responseStream = new MemoryStream();
                     BufferN=new MemoryStream();
                     DownloadedSize = 0;
@@ -923,6 +925,7 @@ namespace NavaC
                                 catch { }
                             }
                         }
+                        httpResponse.Close();
                         while (!DownloadEnded)
                         {
                             try
@@ -931,6 +934,11 @@ namespace NavaC
                             }
                             catch { }
                         }
+            }
+            catch
+            {
+                // A failed request or read ends the thread with DownloadEnded still false.
+            }
         }
          /// <summary>
          /// Runs on download_thread. Does nothing when the system reports no connection, leaving
