@@ -45,6 +45,10 @@ namespace NavaTests
             Assert.InRange(mb.getDownloadedSize(), 1, served.Length - 1);
 
             Assert.Equal(0, mb.StartDownload());
+            long held = mb.getDownloadedSize();
+            Stub.Pump(mb, () => mb.getDownloadedSize() > held);
+            mb.StopDownload();
+            Assert.Equal(0, mb.StartDownload());
             Stub.Pump(mb);
             Assert.Equal("COMP", mb.stateP);
             Assert.Equal(served, Stub.Held(mb));

@@ -811,7 +811,11 @@ namespace NavaC
             {
                 endThread = true;
                 SpeedTimer.Enabled = true;
-                download_thread = new Thread(new ThreadStart(downlaodItem));
+                // A thread still running from before is resumed and waited for, so it sees
+                // endThread and ends before the new one clears it; else both would write into BufferN.
+                Thread previous = download_thread;
+                if (previous != null) ResumeDownload();
+                download_thread = new Thread(new ThreadStart(delegate { if (previous != null) previous.Join(); downlaodItem(); }));
                 download_thread.Start();
             }
             else
