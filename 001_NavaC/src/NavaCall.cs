@@ -141,6 +141,7 @@ namespace NavaC
         /// </summary>
         public int DownloadNAX(string SavePath)
         {
+            XmlWriter writer = null;
             try
             {
                 NavaItemsA = new List<mediaItem>();
@@ -152,7 +153,7 @@ namespace NavaC
                 xmlDoc.Load(NAXaddress);
                 XmlElement root = xmlDoc.DocumentElement;//NavaArchiveXML
                 XmlNodeList nodes = root.ChildNodes;
-                XmlWriter writer = XmlWriter.Create(SavePath);
+                writer = XmlWriter.Create(SavePath);
                 writer.WriteStartDocument();
                 writer.WriteStartElement("NavaArchiveXML");
                 for (int i = 0; i < nodes.Count; i++)
@@ -214,6 +215,7 @@ namespace NavaC
             }
             catch
             {
+                if (writer != null) writer.Close();
                 return -1;
             }
         }
@@ -357,6 +359,7 @@ namespace NavaC
                         {
                             // A failed read reopens the URL from DownloadedSize, so received keeps
                             // its bytes and continues after them.
+                            if (hws != null) hws.Close();
                             while (true)//DownloadProblem
                             {
                                 try
@@ -441,6 +444,7 @@ namespace NavaC
         /// </summary>
         public int SaveNDX(string Path)
         {
+            XmlWriter writer = null;
             try
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -461,7 +465,7 @@ namespace NavaC
 
                 // The old file must be fully loaded before this call, because XmlWriter.Create
                 // truncates Path; with the two steps swapped every earlier entry would be lost.
-                XmlWriter writer = XmlWriter.Create(Path);
+                writer = XmlWriter.Create(Path);
                 writer.WriteStartDocument();
                 writer.WriteStartElement("NavaArchiveXML");
 
@@ -546,6 +550,7 @@ namespace NavaC
             }
             catch
             {
+                if (writer != null) writer.Close();
                 return -1;
             }
         }
@@ -860,9 +865,9 @@ namespace NavaC
         {
             double time = SpeedTimer.Interval;
             double spd = 0;
-            spd = (double)speedDataBuffer / (time / 1000);
-            lock ((object)speedDataBuffer)
+            lock (SpeedTimer)
             {
+                spd = (double)speedDataBuffer / (time / 1000);
                 speedDataBuffer=0;
             }
             string ch = " byte/s";
@@ -1014,7 +1019,7 @@ namespace NavaC
                                 // Bytes count toward the speed readout as soon as they are read,
                                 // before the stop check, so the readout can include a chunk that
                                 // is then not written.
-                                lock ((object)speedDataBuffer)
+                                lock (SpeedTimer)
                                     speedDataBuffer += size;
                                 // This pause after each chunk caps throughput at 131972 bytes per
                                 // 100 ms, about 1.3 MB/s, whatever the line allows.
@@ -1074,6 +1079,7 @@ namespace NavaC
                             // written stay in BufferN and the outer loop reads the new stream
                             // after them.
                             stateP = "Disc";
+                            if (httpResponse != null) httpResponse.Close();
                             while (true)//DownloadProblem
                             {
                                 try
