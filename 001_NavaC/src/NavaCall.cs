@@ -359,7 +359,7 @@ namespace NavaC
                         {
                             // A failed read reopens the URL from DownloadedSize, so received keeps
                             // its bytes and continues after them.
-                            if (hws != null) hws.Close();
+                            hws.Close();
                             while (true)//DownloadProblem
                             {
                                 try
@@ -1079,7 +1079,7 @@ namespace NavaC
                             // written stay in BufferN and the outer loop reads the new stream
                             // after them.
                             stateP = "Disc";
-                            if (httpResponse != null) httpResponse.Close();
+                            httpResponse.Close();
                             while (true)//DownloadProblem
                             {
                                 try
