@@ -797,7 +797,7 @@ namespace NavaC
                 // Enabling a Windows Forms timer ties its Tick to this thread's message loop, so
                 // StartDownload must be called from the UI thread for speedP to update.
                 SpeedTimer.Enabled = true;
-                download_thread = new Thread(new ThreadStart(downlaodItemS));
+                download_thread = new Thread(new ThreadStart(downloadItemPart));
                 download_thread.Start();
             }
             else
@@ -820,7 +820,7 @@ namespace NavaC
                 // endThread and ends before the new one clears it; else both would write into BufferN.
                 Thread previous = download_thread;
                 if (previous != null) ResumeDownload();
-                download_thread = new Thread(new ThreadStart(delegate { if (previous != null) previous.Join(); downlaodItem(); }));
+                download_thread = new Thread(new ThreadStart(delegate { if (previous != null) previous.Join(); downloadItem(); }));
                 download_thread.Start();
             }
             else
@@ -891,7 +891,7 @@ namespace NavaC
             else
                 speedP = spd.ToString() + ch;
         }
-        void downlaodItemS()
+        void downloadItemPart()
         {
             try
             {
@@ -954,7 +954,7 @@ namespace NavaC
          /// stateP and DownloadEnded unchanged. stateP moves through "wait", "InProg", "DownD",
          /// "Disc" while reconnecting, then "stopD" and "COMP" on completion.
          /// </summary>
-         void downlaodItem()//thread
+         void downloadItem()//thread
         {
             if (NavaConnection.isConnected())
             {
