@@ -129,8 +129,7 @@ namespace NavaC
         public static bool isConnected()
         {
             InternetConnectionState_e flags = 0;
-            bool isConnectedR = InternetGetConnectedState(ref flags, 0);
-            return isConnectedR;
+            return InternetGetConnectedState(ref flags, 0);
         }
 
         /// <summary>
@@ -607,7 +606,7 @@ namespace NavaC
                     return 1;
                 if (HourT < HourS)
                     return 0;
-                int MinuteT = int.Parse(serial.Substring(11, 2)); ;
+                int MinuteT = int.Parse(serial.Substring(11, 2));
                 int MinuteS = int.Parse(ServerSerial.Substring(11, 2));
                 if (MinuteT > MinuteS)
                     return 1;
@@ -652,7 +651,6 @@ namespace NavaC
             DownloadedSize = 0;
             ItemSize = 0;
             DownloadEnded = false;
-            ItemSize = 0;
             endThread = true;
             BufferN = new MemoryStream();
             stateP = "";
@@ -867,7 +865,7 @@ namespace NavaC
             double spd = 0;
             lock (SpeedTimer)
             {
-                spd = (double)speedDataBuffer / (time / 1000);
+                spd = speedDataBuffer / (time / 1000);
                 speedDataBuffer=0;
             }
             string ch = " byte/s";
