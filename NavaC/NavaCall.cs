@@ -450,7 +450,7 @@ namespace NavaC
                 xmlDoc.XmlResolver = null;
                 XmlElement root=null;
                 XmlNodeList nodes=null;
-                Boolean createNow = false;
+                Boolean copyOld = false;
                 try
                 {
                     xmlDoc.Load(Path);
@@ -458,7 +458,7 @@ namespace NavaC
                     nodes = root.ChildNodes;
                     // Stays false when the file is missing or unreadable, in which case only the
                     // current entry is written.
-                    createNow = true;
+                    copyOld = true;
                 }
                 catch {}
 
@@ -490,7 +490,7 @@ namespace NavaC
                 }
                 writer.WriteEndElement();
                 writer.WriteEndElement();
-                if (createNow)
+                if (copyOld)
                 {
                     for (int i = 0; i < nodes.Count; i++)
                     {
@@ -675,11 +675,11 @@ namespace NavaC
             SpeedTimer.Tick += new EventHandler(SpeedTick);
             UseProxy = false;
         }
-        public MediaBuffer(mediaItem mb)
+        public MediaBuffer(mediaItem mI)
         {
             // Keeps its own copy so later changes to the caller's item do not affect this buffer.
-            mItem = new mediaItem(mb);
-            LinkD = mb.Link;
+            mItem = new mediaItem(mI);
+            LinkD = mI.Link;
             DownloadedSize = 0;
             ItemSize = 0;
             endThread = true;
@@ -868,26 +868,26 @@ namespace NavaC
                 spd = speedDataBuffer / (time / 1000);
                 speedDataBuffer=0;
             }
-            string ch = " byte/s";
+            string unit = " byte/s";
             // The thresholds are strict, so exactly 1024 byte/s is still shown in byte/s.
             if (spd > 1024)
             {
-                ch = " KB/s";
+                unit = " KB/s";
                 spd = spd / 1024;
             }
             if (spd > 1024)
             {
-                ch = " MB/s";
+                unit = " MB/s";
                 spd = spd / 1024;
             }
             // Keeps one decimal digit by cutting, not rounding: 123.456 shows as "123.4". Under a
             // culture whose decimal separator is not '.', no dot is found and the full number is
             // shown.
-            int num1 = spd.ToString().LastIndexOf('.');
-            if (num1 > 0)
-                speedP = spd.ToString().Substring(0, num1) + "." + spd.ToString().Substring(num1 + 1, 1) + ch;
+            int dot = spd.ToString().LastIndexOf('.');
+            if (dot > 0)
+                speedP = spd.ToString().Substring(0, dot) + "." + spd.ToString().Substring(dot + 1, 1) + unit;
             else
-                speedP = spd.ToString() + ch;
+                speedP = spd.ToString() + unit;
         }
         void downloadItemPart()
         {
