@@ -22,10 +22,10 @@ namespace NavaUi
             SaveAddress = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + @"\NavaDownloads\";
             httpProxy = false;
         }
-        public SettingN(bool su, int numN, string sa, bool hp)
+        public SettingN(bool startUp, int navaNum, string saveAddress, bool httpProxy)
         {
-            StartUp = su; NavaNum = numN; SaveAddress = sa;
-            httpProxy = hp;
+            StartUp = startUp; NavaNum = navaNum; SaveAddress = saveAddress;
+            this.httpProxy = httpProxy;
         }
     }
 }
