@@ -732,53 +732,12 @@ namespace NavaC
             }
         public long getItemSize()
         {
-                try
-                {
-                    long retVal = 0;
-                    bool keepTry = true;
-                    while (keepTry)
-                    {
-                        try
-                        {
-                            // ItemSize stays 0 until the first response; after a resume it holds
-                            // the full length.
-                            Monitor.Enter(ItemSize);
-                            retVal = ItemSize;
-                            keepTry = false;
-                            Monitor.Exit(ItemSize);
-                        }
-                        catch { }
-                    }
-                    return retVal;
-                }
-                catch
-                {
-                    return 0;
-                }
+            // ItemSize stays 0 until the first response; after a resume it holds the full length.
+            return ItemSize;
         }
         public long getDownloadedSize()
         {
-                try
-                {
-                    long retVal = 0;
-                    bool keepTry = true;
-                    while (keepTry)
-                    {
-                        try
-                        {
-                            Monitor.Enter(DownloadedSize);
-                            retVal = DownloadedSize;
-                            keepTry = false;
-                            Monitor.Exit(DownloadedSize);
-                        }
-                        catch { }
-                    }
-                    return retVal;
-                }
-                catch
-                {
-                    return 0;
-                }
+            return DownloadedSize;
         }
 
         /// <summary>
@@ -1027,7 +986,6 @@ namespace NavaC
                                 while (keepTry)
                                 {
                                     lock (BufferN)
-                                    lock ((object)DownloadedSize)
                                         try
                                         {
                                             if (endThread) break;
@@ -1048,7 +1006,6 @@ namespace NavaC
                                                 request.AllowWriteStreamBuffering = true;
                                                 if (UseProxy)
                                                     request.Proxy=ProxyC;
-                                                lock ((object)DownloadedSize)
                                                 if (ItemSize > DownloadedSize)
                                                     request.AddRange(DownloadedSize, ItemSize);
                                                 stateP = "InProg";
@@ -1087,9 +1044,8 @@ namespace NavaC
                                     request.AllowWriteStreamBuffering = true;
                                     if (UseProxy)
                                         request.Proxy=ProxyC;
-                                    lock ((object)DownloadedSize)
-                                        if (ItemSize > DownloadedSize)
-                                            request.AddRange(DownloadedSize, ItemSize);
+                                    if (ItemSize > DownloadedSize)
+                                        request.AddRange(DownloadedSize, ItemSize);
                                     stateP = "InProg";
                                     httpResponse = (HttpWebResponse)request.GetResponse();
                                     if (request.HaveResponse)
