@@ -850,6 +850,7 @@ namespace NavaC
         }
         void downloadItemPart()
         {
+            HttpWebResponse httpResponse = null;
             try
             {
                     Stream responseStream = new MemoryStream();
@@ -868,7 +869,7 @@ namespace NavaC
                             }
                         }
                         request.AddRange(Start_buff, Stop_buff);
-                        HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse();
+                        httpResponse = (HttpWebResponse)request.GetResponse();
                         // For a range request this is the length of the range, not of the whole
                         // item.
                         ItemSize = httpResponse.ContentLength;
@@ -904,6 +905,7 @@ namespace NavaC
             catch
             {
                 // A failed request or read ends the thread with DownloadEnded still false.
+                if (httpResponse != null) httpResponse.Close();
             }
         }
          /// <summary>
